@@ -32,6 +32,7 @@ namespace ServiceController
             // first. If Impersonate never got that far, the context is null and only the handles
             // are closed.
             impersonationContext?.Undo();
+            windowsIdentity?.Dispose();
 
             if (token != IntPtr.Zero)
             {

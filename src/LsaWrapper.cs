@@ -218,20 +218,26 @@ namespace ServiceController
             if (result == 0)
             {
                 ownedRights = new NativeMethods.Rights[rightsCount];
-                for (int i = 0; i < (int)rightsCount; i++)
+                try
                 {
-                    // Entries lie one struct size apart in the LSA-owned buffer. For example,
-                    // entry 2 starts at rightsPointer + 2 * SizeOf(LSA_UNICODE_STRING).
-                    NativeMethods.LSA_UNICODE_STRING right = (NativeMethods.LSA_UNICODE_STRING)Marshal.PtrToStructure(
-                        IntPtr.Add(rightsPointer, i * Marshal.SizeOf(typeof(NativeMethods.LSA_UNICODE_STRING))),
-                        typeof(NativeMethods.LSA_UNICODE_STRING));
-                    // Enum.Parse throws ArgumentException for any right name that has no member in
-                    // Rights.
-                    ownedRights[i] = (NativeMethods.Rights)System.Enum.Parse(typeof(NativeMethods.Rights), right.Buffer);
+                    for (int i = 0; i < (int)rightsCount; i++)
+                    {
+                        // Entries lie one struct size apart in the LSA-owned buffer. For example,
+                        // entry 2 starts at rightsPointer + 2 * SizeOf(LSA_UNICODE_STRING).
+                        NativeMethods.LSA_UNICODE_STRING right = (NativeMethods.LSA_UNICODE_STRING)Marshal.PtrToStructure(
+                            IntPtr.Add(rightsPointer, i * Marshal.SizeOf(typeof(NativeMethods.LSA_UNICODE_STRING))),
+                            typeof(NativeMethods.LSA_UNICODE_STRING));
+                        // Enum.Parse throws ArgumentException for any right name that has no member
+                        // in Rights.
+                        ownedRights[i] = (NativeMethods.Rights)System.Enum.Parse(typeof(NativeMethods.Rights), right.Buffer);
+                    }
                 }
-                // The entries point into memory allocated by LSA, so it is released with
-                // LsaFreeMemory only after every entry has been read.
-                NativeMethods.LsaFreeMemory(rightsPointer);
+                finally
+                {
+                    // The entries point into memory allocated by LSA, so it is released with
+                    // LsaFreeMemory once they have been read, or one has failed to parse.
+                    NativeMethods.LsaFreeMemory(rightsPointer);
+                }
                 return ownedRights;
             }
             else if (result == NativeMethods.STATUS_OBJECT_NAME_NOT_FOUND)

@@ -73,9 +73,9 @@ namespace ServiceController
         {
             if (addLogOnAsAServiceRight)
             {
-                // The right is granted through the local LSA even when machineName names a remote
-                // machine. It is added before the logon account is changed.
-                using (var lsaWrapper = new LsaWrapper())
+                // The right is granted through the LSA of machineName, where "." stands for the
+                // local one. It is added before the logon account is changed.
+                using (var lsaWrapper = new LsaWrapper(machineName == "." ? null : machineName))
                 {
                     lsaWrapper.AddPrivilege(userName, NativeMethods.Rights.SeServiceLogonRight);
                 }

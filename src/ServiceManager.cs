@@ -33,6 +33,8 @@ namespace ServiceController
                 {
                     throw new ApplicationException("Failed to install service.");
                 }
+
+                NativeMethods.CloseServiceHandle(service);
             }
             finally
             {

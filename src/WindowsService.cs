@@ -37,10 +37,9 @@ namespace ServiceController
 
         public bool Exists(bool deviceDriverService = false)
         {
-            // GetServices and GetDevices are called without a machine name, so this always checks
-            // the local machine, even when machineName names another one. The name match is
-            // case-sensitive.
-            return (deviceDriverService ? System.ServiceProcess.ServiceController.GetDevices() : System.ServiceProcess.ServiceController.GetServices()).Any(service => service.ServiceName == serviceName);
+            // GetServices and GetDevices ask machineName, or the local machine when it is null. The
+            // name match ignores case, as Windows does for service names.
+            return (deviceDriverService ? System.ServiceProcess.ServiceController.GetDevices(machineName ?? ".") : System.ServiceProcess.ServiceController.GetServices(machineName ?? ".")).Any(service => string.Equals(service.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Refresh()
@@ -131,7 +130,8 @@ namespace ServiceController
             {
                 Console.WriteLine($"Service status is {serviceController.Status}.");
 
-                if (!serviceController.CanStop)
+                // A service takes no controls while StopPending, so CanStop is only asked otherwise.
+                if (serviceController.Status != ServiceControllerStatus.StopPending && !serviceController.CanStop)
                 {
                     throw new Exception(string.Format("Service '{0}' cannot be stopped at this time on machine '{1}'. Status: {2}", serviceName, machineName, serviceController.Status));
                 }

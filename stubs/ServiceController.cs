@@ -58,9 +58,9 @@ namespace System.ServiceProcess
             }
         }
 
-        public static ServiceController[] GetServices() => Enumerate(0x30);
+        public static ServiceController[] GetServices(string machineName) => Enumerate(machineName, 0x30);
 
-        public static ServiceController[] GetDevices() => Enumerate(0x0B);
+        public static ServiceController[] GetDevices(string machineName) => Enumerate(machineName, 0x0B);
 
         public void Refresh() => status = null;
 
@@ -118,9 +118,9 @@ namespace System.ServiceProcess
             return new InvalidOperationException($"Cannot {what} {ServiceName} on computer '{machineName}'.", inner);
         }
 
-        private static ServiceController[] Enumerate(int serviceType)
+        private static ServiceController[] Enumerate(string machineName, int serviceType)
         {
-            IntPtr scman = OpenSCManager(null, null, SC_MANAGER_ENUMERATE_SERVICE);
+            IntPtr scman = OpenSCManager(machineName, null, SC_MANAGER_ENUMERATE_SERVICE);
             if (scman == IntPtr.Zero)
             {
                 throw new InvalidOperationException("Cannot open the service control manager.", new Win32Exception());
@@ -140,7 +140,7 @@ namespace System.ServiceProcess
                 for (int i = 0; i < count; i++)
                 {
                     var entry = Marshal.PtrToStructure<ENUM_SERVICE_STATUS>(buffer + i * Marshal.SizeOf<ENUM_SERVICE_STATUS>());
-                    services[i] = new ServiceController(entry.lpServiceName);
+                    services[i] = new ServiceController(entry.lpServiceName, machineName);
                 }
                 return services;
             }

@@ -2,7 +2,8 @@
  * LSA account rights, the process token's privileges and logon. It keeps one state in memory for
  * the life of the process and answers from it as Windows does: errors through the last error
  * (errno, which Mono returns from Marshal.GetLastWin32Error) and NTSTATUS results from the Lsa
- * calls. Every machine name is served from the one table on this machine. */
+ * calls. Each machine name has its own services and rights, all held here; null, "" and "."
+ * name this machine. */
 #include <errno.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -31,6 +32,7 @@ typedef int BOOL;
 #define SERVICE_CONTROL_PAUSE 2
 #define SERVICE_CONTROL_CONTINUE 3
 #define SERVICE_STOPPED 1
+#define SERVICE_STOP_PENDING 3
 #define SERVICE_RUNNING 4
 #define SERVICE_PAUSED 7
 
@@ -79,6 +81,43 @@ static wchar *put(wchar **at, const wchar *s)
     return copy;
 }
 
+/* ---- Machines ---- */
+
+/* A machine's address is the handle of its service control manager and of its LSA policy. */
+struct machine {
+    struct machine *next;
+    wchar *name;
+    struct service *services;
+    struct grant *grants;
+};
+
+static struct machine *machines;
+
+static struct machine *machine(const wchar *name)
+{
+    if (!name || (name[0] == '.' && !name[1]))
+        name = u"";
+    struct machine *m = machines;
+    while (m && !wsame(m->name, name))
+        m = m->next;
+    if (!m) {
+        m = calloc(1, sizeof *m);
+        m->name = wdup(name);
+        m->next = machines;
+        machines = m;
+    }
+    return m;
+}
+
+/* The machine whose handle this is, or NULL. */
+static struct machine *opened(const void *handle)
+{
+    struct machine *m = machines;
+    while (m && m != handle)
+        m = m->next;
+    return m;
+}
+
 /* ---- Service control manager ---- */
 
 typedef struct {
@@ -101,16 +140,14 @@ typedef struct {
  * the handles still open on it stay valid. */
 struct service {
     struct service *next;
+    struct machine *owner;
     wchar *name, *display, *path, *account;
     uint32_t type, start, error_control, state;
 };
 
-static struct service *services;
-static int manager; /* its address is the handle of the service control manager */
-
-static struct service *find(const wchar *name)
+static struct service *find(const struct machine *m, const wchar *name)
 {
-    struct service *s = services;
+    struct service *s = m->services;
     while (s && !wsame(s->name, name))
         s = s->next;
     return s;
@@ -122,12 +159,12 @@ static void report(const struct service *s, SERVICE_STATUS *status)
     status->type = s->type;
     status->state = s->state;
     /* SERVICE_ACCEPT_STOP | SERVICE_ACCEPT_PAUSE_CONTINUE while running or paused */
-    status->controls = s->state == SERVICE_STOPPED ? 0 : 3;
+    status->controls = s->state == SERVICE_RUNNING || s->state == SERVICE_PAUSED ? 3 : 0;
 }
 
-void *OpenSCManagerW(const wchar *machine, const wchar *database, uint32_t access)
+void *OpenSCManagerW(const wchar *name, const wchar *database, uint32_t access)
 {
-    return &manager;
+    return machine(name);
 }
 
 BOOL CloseServiceHandle(void *handle)
@@ -139,11 +176,13 @@ void *CreateServiceW(void *scm, const wchar *name, const wchar *display, uint32_
     uint32_t start, uint32_t error_control, const wchar *path, const wchar *group, uint32_t *tag,
     const wchar *dependencies, const wchar *account, const wchar *password)
 {
-    if (scm != &manager)
+    struct machine *m = opened(scm);
+    if (!m)
         return fail(ERROR_INVALID_HANDLE), NULL;
-    if (find(name))
+    if (find(m, name))
         return fail(ERROR_SERVICE_EXISTS), NULL;
     struct service *s = calloc(1, sizeof *s);
+    s->owner = m;
     s->name = wdup(name);
     s->display = wdup(display ? display : name);
     s->path = wdup(path);
@@ -152,26 +191,29 @@ void *CreateServiceW(void *scm, const wchar *name, const wchar *display, uint32_
     s->start = start;
     s->error_control = error_control;
     s->state = SERVICE_STOPPED;
-    s->next = services;
-    services = s;
+    s->next = m->services;
+    m->services = s;
     return s;
 }
 
 void *OpenServiceW(void *scm, const wchar *name, uint32_t access)
 {
-    if (scm != &manager)
+    struct machine *m = opened(scm);
+    if (!m)
         return fail(ERROR_INVALID_HANDLE), NULL;
-    struct service *s = find(name);
+    struct service *s = find(m, name);
     return s ? s : (fail(ERROR_SERVICE_DOES_NOT_EXIST), NULL);
 }
 
 BOOL DeleteService(struct service *service)
 {
-    struct service **link = &services;
+    if (!service)
+        return fail(ERROR_INVALID_HANDLE);
+    struct service **link = &service->owner->services;
     while (*link && *link != service)
         link = &(*link)->next;
     if (!*link)
-        return fail(service ? ERROR_SERVICE_MARKED_FOR_DELETE : ERROR_INVALID_HANDLE);
+        return fail(ERROR_SERVICE_MARKED_FOR_DELETE);
     *link = service->next;
     return 1;
 }
@@ -240,7 +282,7 @@ BOOL ControlService(struct service *s, uint32_t control, SERVICE_STATUS *status)
     if (s->state == SERVICE_STOPPED)
         return fail(ERROR_SERVICE_NOT_ACTIVE);
     if (control == SERVICE_CONTROL_STOP)
-        s->state = SERVICE_STOPPED;
+        s->state = SERVICE_STOP_PENDING;
     else if (control == SERVICE_CONTROL_PAUSE && s->state == SERVICE_RUNNING)
         s->state = SERVICE_PAUSED;
     else if (control == SERVICE_CONTROL_CONTINUE && s->state == SERVICE_PAUSED)
@@ -256,6 +298,9 @@ BOOL QueryServiceStatus(struct service *s, SERVICE_STATUS *status)
     if (!s)
         return fail(ERROR_INVALID_HANDLE);
     report(s, status);
+    /* A stop takes a moment: the service is StopPending until its status has been read once. */
+    if (s->state == SERVICE_STOP_PENDING)
+        s->state = SERVICE_STOPPED;
     return 1;
 }
 
@@ -270,11 +315,12 @@ static int listed(const struct service *s, uint32_t type, uint32_t state)
 BOOL EnumServicesStatusW(void *scm, uint32_t type, uint32_t state, ENUM_SERVICE_STATUSW *entries, uint32_t size,
     uint32_t *needed, uint32_t *returned, uint32_t *resume)
 {
-    if (scm != &manager)
+    struct machine *m = opened(scm);
+    if (!m)
         return fail(ERROR_INVALID_HANDLE);
     size_t count = 0;
     *needed = *returned = 0;
-    for (struct service *s = services; s; s = s->next) {
+    for (struct service *s = m->services; s; s = s->next) {
         if (listed(s, type, state)) {
             count++;
             *needed += sizeof *entries + (wlen(s->name) + wlen(s->display) + 2) * sizeof(wchar);
@@ -283,7 +329,7 @@ BOOL EnumServicesStatusW(void *scm, uint32_t type, uint32_t state, ENUM_SERVICE_
     if (size < *needed)
         return fail(ERROR_MORE_DATA);
     wchar *text = (wchar *)(entries + count);
-    for (struct service *s = services; s; s = s->next) {
+    for (struct service *s = m->services; s; s = s->next) {
         if (listed(s, type, state)) {
             ENUM_SERVICE_STATUSW *e = &entries[(*returned)++];
             e->name = put(&text, s->name);
@@ -313,9 +359,6 @@ struct grant {
     uint16_t right_length;
 };
 
-static struct grant *grants;
-static int policy; /* its address is the policy handle */
-
 static size_t sid_length(const uint8_t *sid)
 {
     return 8 + 4 * sid[1]; /* sid[1] is the count of sub-authorities */
@@ -335,13 +378,20 @@ static struct grant **find_grant(struct grant **link, const uint8_t *sid, const 
 
 uint32_t LsaOpenPolicy(LSA_UNICODE_STRING *system, void *attributes, uint32_t access, void **handle)
 {
-    *handle = &policy;
+    /* The name is counted in bytes and need not end in a null. */
+    wchar name[system ? system->length / sizeof(wchar) + 1 : 1];
+    name[0] = 0;
+    if (system) {
+        memcpy(name, system->buffer, system->length);
+        name[system->length / sizeof(wchar)] = 0;
+    }
+    *handle = machine(name);
     return 0;
 }
 
 uint32_t LsaClose(void *handle)
 {
-    return handle == &policy ? 0 : STATUS_INVALID_HANDLE;
+    return opened(handle) ? 0 : STATUS_INVALID_HANDLE;
 }
 
 uint32_t LsaFreeMemory(void *buffer)
@@ -352,10 +402,11 @@ uint32_t LsaFreeMemory(void *buffer)
 
 uint32_t LsaAddAccountRights(void *handle, const uint8_t *sid, const LSA_UNICODE_STRING *rights, uint32_t count)
 {
-    if (handle != &policy)
+    struct machine *m = opened(handle);
+    if (!m)
         return STATUS_INVALID_HANDLE;
     for (uint32_t i = 0; i < count; i++) {
-        if (*find_grant(&grants, sid, &rights[i]))
+        if (*find_grant(&m->grants, sid, &rights[i]))
             continue;
         struct grant *g = malloc(sizeof *g);
         g->sid_length = sid_length(sid);
@@ -363,8 +414,8 @@ uint32_t LsaAddAccountRights(void *handle, const uint8_t *sid, const LSA_UNICODE
         g->right_length = rights[i].length;
         g->right = calloc(1, rights[i].length + sizeof(wchar));
         memcpy(g->right, rights[i].buffer, rights[i].length);
-        g->next = grants;
-        grants = g;
+        g->next = m->grants;
+        m->grants = g;
     }
     return 0;
 }
@@ -372,11 +423,12 @@ uint32_t LsaAddAccountRights(void *handle, const uint8_t *sid, const LSA_UNICODE
 uint32_t LsaRemoveAccountRights(void *handle, const uint8_t *sid, uint8_t all_rights,
     const LSA_UNICODE_STRING *rights, uint32_t count)
 {
-    if (handle != &policy)
+    struct machine *m = opened(handle);
+    if (!m)
         return STATUS_INVALID_HANDLE;
     for (uint32_t i = 0; i < (all_rights ? 1 : count); i++) {
         struct grant **link;
-        while (*(link = find_grant(&grants, sid, all_rights ? NULL : &rights[i]))) {
+        while (*(link = find_grant(&m->grants, sid, all_rights ? NULL : &rights[i]))) {
             struct grant *g = *link;
             *link = g->next;
             free(g->sid);
@@ -390,10 +442,11 @@ uint32_t LsaRemoveAccountRights(void *handle, const uint8_t *sid, uint8_t all_ri
 /* The library declares the counts as ulong, so they are written as 64 bits. */
 uint32_t LsaEnumerateAccountRights(void *handle, const uint8_t *sid, LSA_UNICODE_STRING **rights, uint64_t *count)
 {
-    if (handle != &policy)
+    struct machine *m = opened(handle);
+    if (!m)
         return STATUS_INVALID_HANDLE;
     size_t n = 0, bytes = 0;
-    for (struct grant **l = find_grant(&grants, sid, NULL); *l; l = find_grant(&(*l)->next, sid, NULL)) {
+    for (struct grant **l = find_grant(&m->grants, sid, NULL); *l; l = find_grant(&(*l)->next, sid, NULL)) {
         n++;
         bytes += (*l)->right_length + sizeof(wchar);
     }
@@ -405,7 +458,7 @@ uint32_t LsaEnumerateAccountRights(void *handle, const uint8_t *sid, LSA_UNICODE
     if (!out)
         return STATUS_NO_MEMORY;
     wchar *text = (wchar *)(out + n);
-    for (struct grant **l = find_grant(&grants, sid, NULL); *l; l = find_grant(&(*l)->next, sid, NULL)) {
+    for (struct grant **l = find_grant(&m->grants, sid, NULL); *l; l = find_grant(&(*l)->next, sid, NULL)) {
         LSA_UNICODE_STRING *r = &out[(*count)++];
         r->length = (*l)->right_length;
         r->maximum_length = r->length + sizeof(wchar);
@@ -417,10 +470,11 @@ uint32_t LsaEnumerateAccountRights(void *handle, const uint8_t *sid, LSA_UNICODE
 
 uint32_t LsaEnumerateAccountsWithUserRight(void *handle, const LSA_UNICODE_STRING *right, void ***sids, uint64_t *count)
 {
-    if (handle != &policy)
+    struct machine *m = opened(handle);
+    if (!m)
         return STATUS_INVALID_HANDLE;
     size_t n = 0, bytes = 0;
-    for (struct grant **l = find_grant(&grants, NULL, right); *l; l = find_grant(&(*l)->next, NULL, right)) {
+    for (struct grant **l = find_grant(&m->grants, NULL, right); *l; l = find_grant(&(*l)->next, NULL, right)) {
         n++;
         bytes += (*l)->sid_length;
     }
@@ -433,7 +487,7 @@ uint32_t LsaEnumerateAccountsWithUserRight(void *handle, const LSA_UNICODE_STRIN
     if (!out)
         return STATUS_NO_MEMORY;
     uint8_t *data = (uint8_t *)(out + n);
-    for (struct grant **l = find_grant(&grants, NULL, right); *l; l = find_grant(&(*l)->next, NULL, right)) {
+    for (struct grant **l = find_grant(&m->grants, NULL, right); *l; l = find_grant(&(*l)->next, NULL, right)) {
         out[(*count)++] = memcpy(data, (*l)->sid, (*l)->sid_length);
         data += (*l)->sid_length;
     }

@@ -141,16 +141,29 @@ namespace ServiceController.Tests
         [Fact]
         public void ServiceOnANamedMachineUnderOtherCredentials()
         {
-            Install("remote");
+            // The service is installed on server01 only, and everything, the right included, is
+            // done there.
+            const string account = @"NT AUTHORITY\LOCAL SERVICE";
+            IntPtr scman = NativeMethods.OpenSCManager("server01", null, (uint)NativeMethods.SCM_ACCESS.SC_MANAGER_ALL_ACCESS);
+            NativeMethods.CloseServiceHandle(NativeMethods.CreateService(scman, "remote", "remote", 0xF003F, 0x10, 3, 1,
+                "\"/opt/remote\"", null, IntPtr.Zero, null, null, null));
+            NativeMethods.CloseServiceHandle(scman);
             var service = new ServiceController("remote", "server01", "DOMAIN", "operator", "secret");
 
             Assert.True(service.Exists());
+            service.Start();
+            service.Stop();
+            service.Refresh();
             Assert.Equal(ServiceControllerStatus.Stopped, service.Status);
             Assert.Equal("\"/opt/remote\"", service.GetBinaryFilePath());
             service.SetStartupType(WindowsServiceStartupChangeTypes.Automatic);
             Assert.Equal(WindowsServiceStartupTypes.Automatic, service.GetStartupType());
-            service.SetLogOn(@"NT AUTHORITY\LOCAL SERVICE", "");
-            Assert.Equal(@"NT AUTHORITY\LOCAL SERVICE", service.LogOnUserName);
+            service.SetLogOn(account, "", true);
+            Assert.Equal(account, service.LogOnUserName);
+            using (var lsa = new LsaWrapper("server01"))
+            {
+                Assert.Contains(NativeMethods.Rights.SeServiceLogonRight, lsa.EnumerateAccountPrivileges(account));
+            }
         }
     }
 }
