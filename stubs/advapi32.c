@@ -379,12 +379,11 @@ static struct grant **find_grant(struct grant **link, const uint8_t *sid, const 
 uint32_t LsaOpenPolicy(LSA_UNICODE_STRING *system, void *attributes, uint32_t access, void **handle)
 {
     /* The name is counted in bytes and need not end in a null. */
-    wchar name[system ? system->length / sizeof(wchar) + 1 : 1];
-    name[0] = 0;
-    if (system) {
+    size_t length = system ? system->length / sizeof(wchar) : 0;
+    wchar name[length + 1];
+    if (system)
         memcpy(name, system->buffer, system->length);
-        name[system->length / sizeof(wchar)] = 0;
-    }
+    name[length] = 0;
     *handle = machine(name);
     return 0;
 }
