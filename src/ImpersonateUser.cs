@@ -48,10 +48,10 @@ namespace ServiceController
         public void Impersonate()
         {
             // logon type: new credentials, provider: WinNT50
-            if (NativeMethods.LogonUser(username, domain, password,
+            if (!NativeMethods.LogonUser(username, domain, password,
                 9,
                 3,
-                out token) == false)
+                out token))
             {
                 // This is read straight after LogonUser fails, so no later native call replaces
                 // the error code.
@@ -61,7 +61,7 @@ namespace ServiceController
             }
 
             // impersonation level: SecurityImpersonation
-            if (NativeMethods.DuplicateToken(token, 2, out tokenDuplicate) != false)
+            if (NativeMethods.DuplicateToken(token, 2, out tokenDuplicate))
             {
                 windowsIdentity = new WindowsIdentity(tokenDuplicate);
                 impersonationContext = windowsIdentity.Impersonate();
