@@ -229,7 +229,7 @@ namespace ServiceController
                             typeof(NativeMethods.LSA_UNICODE_STRING));
                         // Enum.Parse throws ArgumentException for any right name that has no member
                         // in Rights.
-                        ownedRights[i] = (NativeMethods.Rights)System.Enum.Parse(typeof(NativeMethods.Rights), right.Buffer);
+                        ownedRights[i] = (NativeMethods.Rights)Enum.Parse(typeof(NativeMethods.Rights), right.Buffer);
                     }
                 }
                 finally
@@ -277,11 +277,11 @@ namespace ServiceController
         {
             uint result = 0;
             ulong count = 0;
-            NativeMethods.LSA_UNICODE_STRING[] resultRights = new NativeMethods.LSA_UNICODE_STRING[1];
-            resultRights[0] = InitLsaString(privilege.ToString());
+            NativeMethods.LSA_UNICODE_STRING[] privileges = new NativeMethods.LSA_UNICODE_STRING[1];
+            privileges[0] = InitLsaString(privilege.ToString());
             IntPtr members = IntPtr.Zero;
             string[] accounts = null;
-            result = NativeMethods.LsaEnumerateAccountsWithUserRight(lsaHandle, resultRights, out members, out count);
+            result = NativeMethods.LsaEnumerateAccountsWithUserRight(lsaHandle, privileges, out members, out count);
             if (result == 0)
             {
                 accounts = new string[count];
