@@ -40,11 +40,11 @@ namespace ServiceController
 
             // LSA calls take a raw SID pointer, so the binary form is copied into unmanaged memory
             // owned by this instance and freed in Dispose.
-            byte[] tmpByteArray = new byte[this.sid.BinaryLength];
-            this.sid.GetBinaryForm(tmpByteArray, 0);
+            byte[] binaryForm = new byte[this.sid.BinaryLength];
+            this.sid.GetBinaryForm(binaryForm, 0);
             PSid = Marshal.AllocHGlobal(this.sid.BinaryLength);
 
-            Marshal.Copy(tmpByteArray, 0, PSid, this.sid.BinaryLength);
+            Marshal.Copy(binaryForm, 0, PSid, this.sid.BinaryLength);
         }
 
         /// <summary>
